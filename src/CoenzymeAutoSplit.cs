@@ -36,7 +36,7 @@ class CoenzymeAutoSplit
         public ulong time;
         public bool loading;
         public bool manual_reset;
-        public ulong? [] splits;
+        public List<ulong?> splits;
     }
     static void Emit(string action)
     {
@@ -76,10 +76,10 @@ class CoenzymeAutoSplit
             int target = Math.Min(snap.index, want);
             while (state.CurrentSplitIndex > target)
                 model.UndoSplit();
-            ulong?[] known = snap.splits;
+            List<ulong?> known = snap.splits;
             while (state.CurrentSplitIndex < target)
             {
-                ulong? micros = state.CurrentSplitIndex < known.Length ? known[state.CurrentSplitIndex] : null;
+                ulong? micros = state.CurrentSplitIndex < known.Count ? known[state.CurrentSplitIndex] : null;
                 if (!micros.HasValue)
                     model.SkipSplit();
                 else

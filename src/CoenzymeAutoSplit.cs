@@ -64,8 +64,7 @@ class CoenzymeAutoSplit
             if (snap.manual_reset)
                 model.Reset(false);
 
-            string phase = snap.phase;
-            if (phase == "not_running")
+            if (snap.phase == "not_running")
             {
                 model.Reset(false);
                 return;

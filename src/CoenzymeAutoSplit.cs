@@ -163,7 +163,7 @@ class CoenzymeAutoSplit
                         if (now.GameTime.HasValue)
                             Actions.Add(new {
                                 kind = "set_game_time",
-                                value = Math.Max(0L, state.CurrentTime.GameTime.Value.Ticks / 10L)
+                                value = Math.Max(0L, now.GameTime.Value.Ticks / 10L)
                             });
                     }
 
